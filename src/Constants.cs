@@ -1,0 +1,10 @@
+/// <summary>
+/// Relative paths that are resolved against the service directory. The constructor uses literal
+/// copies of the same values.
+/// </summary>
+public static class Constants
+{
+    public const string relativeJsFilePath = ".\\service.js";
+    public const string rarelativeNodeExePath32 = ".\\node_x86.exe";
+    public const string rarelativeNodeExePath64 = ".\\node_x64.exe";
+}
