@@ -42,6 +42,7 @@ public class NodeService : ServiceBase
 
     public void logDebug(string str)
     {
+        Debug.WriteLine(str);
     }
     public void logEvent(string str)
     {
@@ -176,6 +177,7 @@ public class NodeService : ServiceBase
             }
 
         }));
+        rt.IsBackground = true;
         rt.Start();
         Environment.SetEnvironmentVariable("LOG_FILE", "true");
     }
