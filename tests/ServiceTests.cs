@@ -60,22 +60,20 @@ public sealed class ServiceRun : IDisposable
         }
     }
 
-    public bool HostExited
-    {
-        get { return host.HasExited; }
-    }
-
     public void WaitForStarts(int count, int seconds)
     {
         Wait(() => Starts.Length >= count, seconds);
         Assert.Equal(count, Starts.Length);
     }
 
-    /// <summary>Stops the service as a user does: SIGTERM to the process named in the lock file.</summary>
-    public void Stop()
+    /// <summary>
+    /// Stops the service as a user does, SIGTERM to the process named in the lock file, and tells
+    /// whether the service process ended.
+    /// </summary>
+    public bool Stop()
     {
         Process.Start("kill", File.ReadAllText(Path.Combine(Dir, "lock")).Trim()).WaitForExit();
-        host.WaitForExit(20000);
+        return host.WaitForExit(20000);
     }
 
     public static void Wait(Func<bool> done, int seconds)
@@ -165,8 +163,7 @@ public class ServiceTests
         using (var run = new ServiceRun(KeepTalking))
         {
             run.WaitForStarts(1, 20);
-            run.Stop();
-            Assert.True(run.HostExited);
+            Assert.True(run.Stop());
             Assert.False(ServiceRun.Alive(run.Starts[0][0]));
             Assert.Single(run.Starts);
             Assert.DoesNotContain("Child process exited", run.Log);
