@@ -32,6 +32,8 @@ public class NodeService : ServiceBase
             list.Add(f);
             GetProcessHiearchy(f, list);
         }
+        moc.Dispose();
+        searcher.Dispose();
     }
 
     private Process proc;
@@ -68,9 +70,9 @@ public class NodeService : ServiceBase
         // The leading space and quotes keep a path containing spaces as a single argument.
         this.scriptCommand = " \"" + System.IO.Path.Combine( dir, ".\\service.js") + "\"";
 
-        if (!System.IO.File.Exists(nodeCommand))
+        if (!System.IO.File.Exists(System.IO.Path.Combine( dir, ".\\service.js")))
         {
-            nodeCommand = "C:\\Program Files\\Elletra Agent\\resources\\app.asar.unpacked\\build\\service.js";
+            scriptCommand = " \"C:\\Program Files\\Elletra Agent\\resources\\app.asar.unpacked\\build\\service.js\"";
         }
 
         // Watchdog loop. Every 8 s it clears the output flag, sleeps, then checks whether any

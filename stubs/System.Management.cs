@@ -20,7 +20,15 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    /// <summary>The answer of a query; it holds no handle that Dispose must release.</summary>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string query;
 
@@ -32,10 +40,10 @@ namespace System.Management
         /// <summary>
         /// The processes whose parent id is the one after the last '=' of the query.
         /// </summary>
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             var parentId = int.Parse(query.Substring(query.LastIndexOf('=') + 1).Trim());
-            var result = new List<ManagementObject>();
+            var result = new ManagementObjectCollection();
             foreach (var dir in Directory.GetDirectories("/proc"))
             {
                 int pid;
@@ -61,6 +69,10 @@ namespace System.Management
                 }
             }
             return result;
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
