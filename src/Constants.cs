@@ -5,6 +5,6 @@
 public static class Constants
 {
     public const string relativeJsFilePath = ".\\service.js";
-    public const string rarelativeNodeExePath32 = ".\\node_x86.exe";
-    public const string rarelativeNodeExePath64 = ".\\node_x64.exe";
+    public const string relativeNodeExePath32 = ".\\node_x86.exe";
+    public const string relativeNodeExePath64 = ".\\node_x64.exe";
 }

@@ -23,14 +23,14 @@ public class NodeService : ServiceBase
     /// Walks the tree depth-first through WMI, adding each child before its own children. The
     /// process passed in is never added itself.
     /// </summary>
-    private static void GetProcessHiearchy(Process process, List<Process> list) {
+    private static void GetProcessHierarchy(Process process, List<Process> list) {
         var searcher = new ManagementObjectSearcher("Select * From Win32_Process Where ParentProcessID="+process.Id);
         var moc = searcher.Get();
         foreach (ManagementObject mo in moc)
         {
-            var f = Process.GetProcessById(Convert.ToInt32(mo["ProcessID"]));
-            list.Add(f);
-            GetProcessHiearchy(f, list);
+            var child = Process.GetProcessById(Convert.ToInt32(mo["ProcessID"]));
+            list.Add(child);
+            GetProcessHierarchy(child, list);
         }
         moc.Dispose();
         searcher.Dispose();
@@ -77,7 +77,7 @@ public class NodeService : ServiceBase
 
         // Watchdog loop. Every 8 s it clears the output flag, sleeps, then checks whether any
         // stdout line set it again meanwhile.
-        var rt = new Thread(new ThreadStart(() =>
+        var watchdog = new Thread(new ThreadStart(() =>
         {
             this.start();
 
@@ -108,20 +108,20 @@ public class NodeService : ServiceBase
                     {
 
                         var p = proc;
-                        var pip = new List<Process>();
+                        var processes = new List<Process>();
                         // Collects every descendant of this service, then adds the script process.
                         // It can appear twice in the list, and HasExited skips repeat kills.
-                        GetProcessHiearchy(Process.GetCurrentProcess(), pip);
-                        pip.Add(p);
+                        GetProcessHierarchy(Process.GetCurrentProcess(), processes);
+                        processes.Add(p);
                         if (p != null)
                         {
                             this.logEvent("Forcing child processes to exit");
                             // Up to 20 rounds. Each round kills the survivors, then waits up to 1
                             // s per process. A process leaves the list only once it is seen as
                             // exited.
-                            for (int i = 0; i < 20 && pip.Count > 0; i++)
+                            for (int i = 0; i < 20 && processes.Count > 0; i++)
                             {
-                                foreach (var x in pip)
+                                foreach (var x in processes)
                                 {
                                     try
                                     {
@@ -140,10 +140,10 @@ public class NodeService : ServiceBase
                                         // ignore
                                     }
                                 }
-                                this.logEvent("Killing " + pip.Count);
+                                this.logEvent("Killing " + processes.Count);
                                 // Iterates a copy so that items can be removed from the list
                                 // inside the loop.
-                                foreach (var x in pip.ToArray())
+                                foreach (var x in processes.ToArray())
                                 {
                                     try
                                     {
@@ -153,7 +153,7 @@ public class NodeService : ServiceBase
                                         }
                                         else
                                         {
-                                            pip.Remove(x);
+                                            processes.Remove(x);
                                             x.Close();
                                         }
                                     }
@@ -179,8 +179,8 @@ public class NodeService : ServiceBase
             }
 
         }));
-        rt.IsBackground = true;
-        rt.Start();
+        watchdog.IsBackground = true;
+        watchdog.Start();
         Environment.SetEnvironmentVariable("LOG_FILE", "true");
     }
     /// <summary>
