@@ -1,6 +1,5 @@
 /// <summary>
-/// Relative paths that are resolved against the service directory. The constructor uses literal
-/// copies of the same values.
+/// Relative paths that are resolved against the service directory.
 /// </summary>
 public static class Constants
 {

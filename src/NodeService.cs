@@ -60,17 +60,17 @@ public class NodeService : ServiceBase
         this.eventLog1.Source = "Application";
         this.workingDir = dir;
 
-        this.nodeCommand = System.IO.Path.Combine(dir, ".\\node_x64.exe");
+        this.nodeCommand = System.IO.Path.Combine(dir, Constants.relativeNodeExePath64);
 
         // IntPtr.Size is 4 only in a 32-bit process, so the x86 runtime is picked there.
         if (IntPtr.Size == 4) {
-            this.nodeCommand = System.IO.Path.Combine( dir, ".\\node_x86.exe");   
+            this.nodeCommand = System.IO.Path.Combine( dir, Constants.relativeNodeExePath32);   
         }
         
         // The leading space and quotes keep a path containing spaces as a single argument.
-        this.scriptCommand = " \"" + System.IO.Path.Combine( dir, ".\\service.js") + "\"";
+        this.scriptCommand = " \"" + System.IO.Path.Combine( dir, Constants.relativeJsFilePath) + "\"";
 
-        if (!System.IO.File.Exists(System.IO.Path.Combine( dir, ".\\service.js")))
+        if (!System.IO.File.Exists(System.IO.Path.Combine( dir, Constants.relativeJsFilePath)))
         {
             scriptCommand = " \"C:\\Program Files\\Elletra Agent\\resources\\app.asar.unpacked\\build\\service.js\"";
         }
