@@ -125,7 +125,7 @@ public class NodeService : ServiceBase
                                 {
                                     try
                                     {
-                                        logDebug("Kill " + Convert.ToInt32(x.Id));
+                                        logDebug("Kill " + x.Id);
                                         if (!x.HasExited)
                                         {
                                             x.Kill();
@@ -192,8 +192,7 @@ public class NodeService : ServiceBase
         this.wasCalled = true;
 
         this.logDebug("Data: " + e.Data);
-        var str = "Restart service";
-        if (str.Equals(e.Data))
+        if ("Restart service".Equals(e.Data))
         {
             this.restart();
         }
@@ -261,8 +260,7 @@ public class NodeService : ServiceBase
 
         Thread.Sleep(1000);
 
-        var lastStart = this.lastStart;
-        var diff = DateTime.Now.Subtract(lastStart);
+        var diff = DateTime.Now.Subtract(this.lastStart);
         var elapsed = (int)diff.TotalSeconds;
 
         // Throttles respawns. The 1 s pause counts toward the interval. For example, a restart 12
